@@ -196,5 +196,22 @@ internal sealed class mainModule
             /// </summary>
             void Toggle(IntPtr hwnd);
         }
+
+        // the input pane, created with new through its coclass
+        [ComImport, Guid("5752238B-24F0-495A-82F1-2FD593056796"), CoClass(typeof(FrameworkInputPaneClass))]
+        public interface FrameworkInputPane : IFrameworkInputPane
+        {
+        }
+
+        [ComImport, Guid("D5120AA3-46BA-44C5-822D-CA8092C1FC72")]
+        public class FrameworkInputPaneClass
+        {
+        }
+
+        // tip host that does not launch the keyboard
+        [ComImport, Guid("4CE576FA-83DC-4F88-951C-9D0782B4E376")]
+        public class UIHostNoLaunch
+        {
+        }
     }
 }
