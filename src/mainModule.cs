@@ -43,16 +43,11 @@ internal sealed class mainModule
         // hook onto the framework input pane
         // the windows docked/undocked screen location
         Input.IFrameworkInputPane inputpane = new Input.FrameworkInputPane();
-        // Rect is read through late binding of Width and Height, compared against 0.
-        object Rect = null;
-        Rectangle locationrect;
-        inputpane.Location(out locationrect);
-        // Boxing copies the struct, so Rect only reflects the last Location call before this
-        // assignment.
-        Rect = locationrect;
+        Rectangle Rect;
+        inputpane.Location(out Rect);
 
         // if the virtual keyboard did not appear then...
-        if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(NewLateBinding.LateGet(Rect, null, "Width", new object[] { }, null, null, null), 0, false), Operators.CompareObjectEqual(NewLateBinding.LateGet(Rect, null, "Height", new object[] { }, null, null, null), 0, false))))
+        if (Rect.Width == 0 & Rect.Height == 0)
         {
             // toggle the virtual keyboard through the tip invocation interface
             var uiHostNoLaunch = new Input.UIHostNoLaunch();
@@ -67,11 +62,9 @@ internal sealed class mainModule
             exit = true;
 
         // check if keyboard is shown on screen
-        inputpane.Location(out locationrect);
-        Rect = locationrect;
-        // Loops while the pane reports both a nonzero width and height. Rect is a boxed copy, so
-        // it must be refreshed at the end of each pass or this never ends.
-        while (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectNotEqual(NewLateBinding.LateGet(Rect, null, "Width", new object[] { }, null, null, null), 0, false), Operators.CompareObjectNotEqual(NewLateBinding.LateGet(Rect, null, "Height", new object[] { }, null, null, null), 0, false))))
+        inputpane.Location(out Rect);
+        // Loops while the pane reports both a nonzero width and height.
+        while (Rect.Width != 0 & Rect.Height != 0)
         {
             // if framework did not already show the keyboard determine how to show it
             if (This.ShortcutIsPressed() | This.ShortcutIsElevated())
@@ -90,9 +83,8 @@ internal sealed class mainModule
 
             // Polls every 100 ms while the keyboard stays visible.
             Thread.Sleep(100);
-            // Re-read the pane every pass; the boxed Rect does not track locationrect.
-            inputpane.Location(out locationrect);
-            Rect = locationrect;
+            // Re-read the pane every pass.
+            inputpane.Location(out Rect);
         }
     }
 
